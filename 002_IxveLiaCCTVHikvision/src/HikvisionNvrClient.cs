@@ -90,13 +90,13 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
     public Task<LiveOpenResult> OpenLiveAsync(CameraChannel camera, StreamProfile profile, string password, CancellationToken ct = default)
     {
         var uri = BuildLiveRtspUri(camera, profile, password);
-        return Task.FromResult(new LiveOpenResult { Transport = MediaTransport.RtspMedia, MediaUri = uri, Description = "ISAPI+RTSP" });
+        return Task.FromResult(new LiveOpenResult { Transport = MediaTransport.Rtsp, MediaUri = uri, Description = "ISAPI+RTSP" });
     }
 
     public Task<PlaybackOpenResult> OpenPlaybackAsync(RecordingSegment segment, DateTimeOffset startUtc, DateTimeOffset endUtc, string password, CancellationToken ct = default)
     {
         var uri = BuildPlaybackRtspUri(segment, startUtc, endUtc);
-        return Task.FromResult(new PlaybackOpenResult { Transport = MediaTransport.RtspMedia, MediaUri = uri, Description = "ISAPI playbackURI / RTSP" });
+        return Task.FromResult(new PlaybackOpenResult { Transport = MediaTransport.Rtsp, MediaUri = uri, Description = "ISAPI playbackURI / RTSP" });
     }
 
     /// <summary>Verifies ISAPI (HTTP digest/basic auth), loads deviceInfo and learns capabilities.</summary>
@@ -115,12 +115,12 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 : Device.DisplayName;
             Device.Capabilities.Isapi = true;
             Device.Capabilities.DigestAuth = true; // HttpClient negotiated digest/basic successfully.
-            Device.Status = ConnectionStatus.Connected;
+            Device.Status = ConnectionStatus.Online;
             Device.LastError = null;
         }
         catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
         {
-            Device.Status = ConnectionStatus.AuthenticationFailed;
+            Device.Status = ConnectionStatus.AuthFailed;
             Device.LastError = "Błędny login lub hasło ISAPI.";
             throw;
         }
@@ -132,7 +132,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
         }
         catch (HttpRequestException ex)
         {
-            Device.Status = ConnectionStatus.Error;
+            Device.Status = ConnectionStatus.Offline;
             Device.LastError = ex.Message;
             throw;
         }

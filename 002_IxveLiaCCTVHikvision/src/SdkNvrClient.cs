@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using IxveLia.CCTV.Core.Abstractions;
-using IxveLia.CCTV.Core.Auth;
 using IxveLia.CCTV.Core.Models;
 using IxveLia.CCTV.Hikvision.Sdk;
 
@@ -54,7 +53,7 @@ public sealed class SdkNvrClient:INvrClient, INvrLogin, ICameraCatalog, ILiveVie
         // Login is expected to throw on failure, so the status is set to connected only after a
         // successful login.
         _userId = SdkEngine.Instance.Login(Device, _password);
-        Device.Status = ConnectionStatus.Connected;
+        Device.Status = ConnectionStatus.Online;
         return Task.CompletedTask;
     }
 

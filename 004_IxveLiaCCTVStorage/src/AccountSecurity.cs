@@ -94,11 +94,11 @@ public sealed class AccountSecurity
             else
             {
                 if (all.Count != 0) throw new InvalidOperationException("Wybierz istniejącego Administratora.");
-                user = new AppUser { Login = "admin", DisplayName = "Administrator", Role = UserRole.Admin, IsProtectedAdmin = true };
+                user = new AppUser { Login = "admin", DisplayName = "Administrator", Role = UserRole.Administrator, IsProtectedAdmin = true };
             }
             hasher.CreateHash(password, out var hash, out var salt);
             user.PasswordHash = hash; user.PasswordSalt = salt; user.Email = email.Trim(); user.SecurityConfigured = true;
-            user.Role = UserRole.Admin; user.AutoLoginEnabled = false; user.AuthenticationVersion = Guid.NewGuid();
+            user.Role = UserRole.Administrator; user.AutoLoginEnabled = false; user.AuthenticationVersion = Guid.NewGuid();
             await users.SaveAsync(user);
             return user;
         }
@@ -149,7 +149,7 @@ public sealed class AccountSecurity
             ValidatePassword(password, confirmation);
             var user = await Fresh(targetId);
             var actor = actorId is { } id ? await Fresh(id) : null;
-            var adminResetsOperator = actor?.Role == UserRole.Admin && actor.Id != user.Id && !user.IsProtectedAdmin;
+            var adminResetsOperator = actor?.Role == UserRole.Administrator && actor.Id != user.Id && !user.IsProtectedAdmin;
             var self = actor?.Id == user.Id && current is not null && hasher.Verify(current, user.PasswordHash, user.PasswordSalt);
             var otp = code is not null && user.ResetFailedAttempts < 5 &&
                       user.PasswordResetUntilUtc is { } until && until > DateTimeOffset.UtcNow &&
@@ -177,7 +177,7 @@ public sealed class AccountSecurity
     public async Task DeleteAsync(Guid actorId, Guid targetId)
     {
         var actor = await Fresh(actorId); var user = await Fresh(targetId);
-        if (actor.Role != UserRole.Admin || user.IsProtectedAdmin || actor.Id == targetId)
+        if (actor.Role != UserRole.Administrator || user.IsProtectedAdmin || actor.Id == targetId)
             throw new UnauthorizedAccessException("Nie można usunąć konta Administrator ani własnego konta.");
         await users.DeleteAsync(targetId);
     }

@@ -75,7 +75,7 @@ public sealed class SqliteDeviceRepository : IDeviceRepository
         cmd.Parameters.AddWithValue("$tls", device.ValidateTls ? 1 : 0);
         // Transport is stored by enum name, so renaming a member changes what existing rows hold
         // in this column.
-        cmd.Parameters.AddWithValue("$tr", device.Transport.ToString());
+        cmd.Parameters.AddWithValue("$tr", device.TransportKind.ToString());
         cmd.Parameters.AddWithValue("$json", JsonSerializer.Serialize(device, Json));
         await cmd.ExecuteNonQueryAsync(ct);
     }

@@ -49,7 +49,7 @@ public sealed class SqliteUserRepository : IUserRepository
             {
                 // Protected accounts are forced back to enabled Admin on every save, so they
                 // cannot be demoted or disabled through this path.
-                user.IsProtectedAdmin = true; user.Role = UserRole.Admin; user.IsEnabled = true;
+                user.IsProtectedAdmin = true; user.Role = UserRole.Administrator; user.IsEnabled = true;
             }
         }
         await using var cmd = conn.CreateCommand();

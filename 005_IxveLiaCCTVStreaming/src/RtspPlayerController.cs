@@ -1,6 +1,5 @@
 using IxveLia.CCTV.Core.Models;
 using LibVLCSharp.Shared;
-using LibVLCSharp.WPF;
 
 namespace IxveLia.CCTV.Streaming;
 

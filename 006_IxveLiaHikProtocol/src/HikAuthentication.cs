@@ -44,25 +44,25 @@ public sealed class HikAuthentication
             var (packet, word, info, context) = await AuthenticateAsync(client.GetStream(), local, mac,
                 user, pass, attempt.Token);
             diagnostics?.Emit("login.complete", 65536, "login", startedAtTicks,
-                deviceMetadata: context.DeviceMetadata.Length, deviceStatus: 1, detail: "success");
+                payload: context.DeviceMetadata.Length, status: 1, outcome: "success");
             return new HikSession(client, packet, word, info, context, diagnostics);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            diagnostics?.Emit("login.failed", 65536, "login", startedAtTicks, detail: "timeout");
+            diagnostics?.Emit("login.failed", 65536, "login", startedAtTicks, outcome: "timeout");
             client.Dispose();
             throw new TimeoutException("Hikvision authentication timed out.");
         }
         catch (HikAuthenticationException ex)
         {
             diagnostics?.Emit("login.failed", 65536, "login", startedAtTicks,
-                deviceStatus: ex.DeviceStatus, detail: "rejected-or-unsupported");
+                status: ex.DeviceStatus, outcome: "rejected-or-unsupported");
             client.Dispose();
             throw;
         }
         catch
         {
-            diagnostics?.Emit("login.failed", 65536, "login", startedAtTicks, detail: "failed");
+            diagnostics?.Emit("login.failed", 65536, "login", startedAtTicks, outcome: "failed");
             client.Dispose();
             throw;
         }

@@ -140,7 +140,7 @@ public sealed class HikChannelService
         var result = new List<HikChannel>();
         // Analog channels appear only in group 0 so a multi-group listing lists them once.
         if (group == 0)
-            for (var i = 0; i < analog; i++) result.Add(new HikChannel(analogStart + i, i + 1, null, "Analog", null, (data[20 + i / 8] & (1 << i % 8)) != 0, null, null, null));
+            for (var i = 0; i < analog; i++) result.Add(new HikChannel(analogStart + i, i + 1, null, "Analog", null, (data[20 + i / 8] & (1 << i % 8)) != 0, null, null, null, null));
         // Digital slots left for this group, clamped to 0..64; for example, 100 digital channels
         // give 64 in group 0 and 36 in group 1.
         var count = checked((int)Math.Min(0x40, Math.Max(0, digital - (long)group * 0x40)));
@@ -174,14 +174,14 @@ public sealed class HikChannelService
         var result = new List<HikChannel>();
         // Analog online state is a bitmap at byte 5636, one bit per channel with the lowest bit
         // first.
-        for (var i = 0; i < analog; i++) result.Add(new HikChannel(analogStart + i, i + 1, null, "Analog", null, (data[5636 + i / 8] & (1 << i % 8)) != 0, null, null, null));
+        for (var i = 0; i < analog; i++) result.Add(new HikChannel(analogStart + i, i + 1, null, "Analog", null, (data[5636 + i / 8] & (1 << i % 8)) != 0, null, null, null, null));
         for (var slot = 0; slot < digital; slot++)
         {
             // The 32 digital records of 36 bytes each occupy bytes 5640 to 6791 of the 6792-byte
             // structure.
             var record = data.Slice(5640 + slot * 0x24, 0x24);
             if (record[0] > 1) throw new InvalidDataException("Invalid channel online flag.");
-            result.Add(new HikChannel(start + slot, analog + slot + 1, null, "Digital", record[0] != 0, null, 0, record[2]));
+            result.Add(new HikChannel(start + slot, analog + slot + 1, null, "Digital", record[0] != 0, null, 0, record[2], null, null));
         }
         return result;
     }

@@ -21,6 +21,22 @@ internal static partial class HikCommandAuthentication
         int x = inv, y = x ^ 0x63; for (var i = 1; i <= 4; i++) y ^= ((x << i) | (x >> (8 - i))) & 0xff; return (byte)y;
     }
     /// <summary>
+    /// Command signature written at header offset 8: command, session, clock and signature base
+    /// (big-endian, 16 bytes) with the MAC folded into the clock and base words, encrypted under
+    /// the session key; the first four encrypted bytes are the signature.
+    /// </summary>
+    internal static uint Compute(uint command, uint session, uint clock, uint signatureBase, ReadOnlySpan<byte> mac, ReadOnlySpan<byte> key)
+    {
+        if (mac.Length != 6) throw new ArgumentException("Expected six MAC bytes.");
+        Span<byte> block = stackalloc byte[16];
+        BinaryPrimitives.WriteUInt32BigEndian(block, command); BinaryPrimitives.WriteUInt32BigEndian(block[4..], session);
+        BinaryPrimitives.WriteUInt32BigEndian(block[8..], clock); BinaryPrimitives.WriteUInt32BigEndian(block[12..], signatureBase);
+        for (var i = 0; i < 6; i++) block[10 + i] ^= mac[i];
+        var encrypted = EncryptFourRounds(block, key);
+        try { return BinaryPrimitives.ReadUInt32BigEndian(encrypted); }
+        finally { CryptographicOperations.ZeroMemory(encrypted); CryptographicOperations.ZeroMemory(block); }
+    }
+    /// <summary>
     /// Four-round AES-like encryption of one 16-byte block under a 16-byte key; returns a new
     /// array.
     /// </summary>

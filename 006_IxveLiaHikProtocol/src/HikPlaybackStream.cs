@@ -72,7 +72,7 @@ public sealed class HikPlaybackStream : IAsyncDisposable{
         if(Interlocked.Exchange(ref _reading,1)!=0)throw new InvalidOperationException("Playback media can have only one reader.");
         try{
             Task heartbeat=KeepAlive(ct);
-            await foreach(var unit in _media.ReadMediaAsync(ct).ConfigureAwait(false))yield return unit;
+            await foreach(var unit in _media.ReadMediaAsync(null,ct).ConfigureAwait(false))yield return unit;
             // A heartbeat failure is surfaced only if it has already faulted when the media ends.
             if(heartbeat.IsFaulted)await heartbeat.ConfigureAwait(false);
         }finally{await DisposeAsync().ConfigureAwait(false);Interlocked.Exchange(ref _reading,0);}

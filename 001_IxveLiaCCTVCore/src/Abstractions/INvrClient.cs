@@ -63,3 +63,9 @@ public enum MediaTransport
     Http,
     Native
 }
+
+/// <summary>Everything one recorder client offers; providers hand it out per device.</summary>
+public interface INvrClient : INvrLogin, ICameraCatalog, ILiveViewService, IRecordingPlaybackService,
+    IRecordingExportService, INvrEvents, INvrDiagnostics, IAsyncDisposable
+{
+}

@@ -85,3 +85,9 @@ public interface IMailSettingsStore
     Task<MailSettings> LoadAsync(CancellationToken ct = default);
     Task SaveAsync(MailSettings settings, CancellationToken ct = default);
 }
+
+public interface IPasswordHasher
+{
+    void CreateHash(string password, out byte[] hash, out byte[] salt);
+    bool Verify(string password, byte[] hash, byte[] salt);
+}

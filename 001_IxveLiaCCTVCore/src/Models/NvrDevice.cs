@@ -70,3 +70,32 @@ public sealed class AppUser
             ? "Pełny dostęp: podgląd, archiwum, eksport, NVR, użytkownicy"
             : "Tylko podgląd na żywo i lista zdarzeń — bez ustawień i eksportu";
 }
+
+public sealed class NvrDevice
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string DisplayName { get; set; } = string.Empty;
+    public string LocationName { get; set; } = string.Empty;
+    public string Host { get; set; } = string.Empty;
+    public int HttpPort { get; set; } = 80;
+    public bool UseHttps { get; set; }
+    public int RtspPort { get; set; } = 554;
+    public int SdkPort { get; set; } = 8000;
+    public string Username { get; set; } = string.Empty;
+    /// <summary>Key of the password in the credential store; the device record holds no secret.</summary>
+    public string CredentialKey { get; set; } = string.Empty;
+    public bool ValidateTls { get; set; } = true;
+    public NvrTransportKind TransportKind { get; set; }
+    public string? Model { get; set; }
+    public string? Firmware { get; set; }
+    public string? SerialNumber { get; set; }
+    public DeviceCapabilities Capabilities { get; set; } = new();
+    public IReadOnlyList<CameraChannel> Cameras { get; set; } = [];
+    public ConnectionStatus Status { get; set; }
+    public string? LastError { get; set; }
+    public List<Guid> AllowedUserIds { get; set; } = [];
+    public bool AllUsersAccess { get; set; }
+    public string AdministratorEmail { get; set; } = string.Empty;
+
+    public override string ToString() => string.IsNullOrWhiteSpace(DisplayName) ? Host : DisplayName;
+}

@@ -16,7 +16,7 @@ public sealed class IsapiRtspProvider : INvrProvider
 
     public string Id => "isapi-rtsp";
     public string DisplayName => "ISAPI + RTSP";
-    public NvrTransportKind Kind => NvrTransportKind.Hikvision_Isapi;
+    public NvrTransportKind Kind => NvrTransportKind.IsapiRtsp;
     public bool IsAvailable => true;
 
     /// <summary>

@@ -13,7 +13,7 @@ public sealed class Tcp8000ProviderSlot : INvrProvider
     /// </summary>
     public string Id => "tcp8000";
     public string DisplayName => "TCP 8000 (moduł niezależny — niezaładowany)";
-    public NvrTransportKind Kind => NvrTransportKind.HikTcp8000Modular;
+    public NvrTransportKind Kind => NvrTransportKind.Tcp8000;
     /// <summary>
     /// Reported as unavailable so callers can hide or disable this option.
     /// </summary>

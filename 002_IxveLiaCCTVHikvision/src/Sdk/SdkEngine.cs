@@ -70,7 +70,7 @@ public sealed class SdkEngine
             info.sSerialNumber.TakeWhile(b => b != 0).ToArray());
         device.Model = $"Hikvision type {info.wDevType}";
         device.Cameras = BuildChannels(device.Id, info);
-        device.Status = ConnectionStatus.Connected;
+        device.Status = ConnectionStatus.Online;
         device.Capabilities.Isapi = false;
         device.Capabilities.RtspPlayback = false;
         device.Capabilities.RecordingSearch = true;
