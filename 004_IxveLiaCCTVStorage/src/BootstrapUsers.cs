@@ -9,7 +9,7 @@ public static class BootstrapUsers
     {
         if ((await users.GetAllAsync(ct)).Count > 0) return;
         hasher.CreateHash("ZmienHaslo1!", out var adminHash, out var adminSalt);
-        await users.SaveAsync(new AppUser { Login = "admin", DisplayName = "Administrator", Role = UserRole.Administrator, PasswordHash = adminHash, PasswordSalt = adminSalt }, ct);
+        await users.SaveAsync(new AppUser { Login = "admin", DisplayName = "Administrator", Role = UserRole.Administrator, IsProtectedAdmin = true, PasswordHash = adminHash, PasswordSalt = adminSalt }, ct);
         hasher.CreateHash("ochrona", out var operatorHash, out var operatorSalt);
         await users.SaveAsync(new AppUser { Login = "ochrona", DisplayName = "Operator", Role = UserRole.Operator, PasswordHash = operatorHash, PasswordSalt = operatorSalt }, ct);
     }
