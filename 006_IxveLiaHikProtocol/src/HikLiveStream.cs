@@ -66,8 +66,10 @@ public sealed class HikLiveStream : IAsyncDisposable
         {
             var stream = _client!.GetStream();
             var idle = idleTimeout ?? TimeSpan.FromSeconds(5);
-            long total = 0;
-            while (true)
+            long total = 0, written = 0, packets = 0;
+            var watch = Stopwatch.StartNew();
+            // The capture ends normally once the requested duration has passed.
+            while (watch.Elapsed < duration)
             {
                 // A fresh idle source per packet restarts the idle window; it only measures the
                 // gap while waiting for one packet.
@@ -83,6 +85,7 @@ public sealed class HikLiveStream : IAsyncDisposable
                         if (total > maximumBytes) throw new InvalidDataException("Live receive byte limit reached.");
                     });
                     await output.WriteAsync(packet, linked.Token);
+                    written += packet.Length; packets++;
                 }
                 catch (Exception) when (_heartbeatFailure is not null && !ct.IsCancellationRequested)
                 {
@@ -93,6 +96,7 @@ public sealed class HikLiveStream : IAsyncDisposable
                     throw new TimeoutException("Live media receive timed out.", exception);
                 }
             }
+            return new(written, packets, "Interleaved RTP packets as received", SystemHeaderLength, total, watch.Elapsed.TotalMilliseconds);
         }
         finally
         {
