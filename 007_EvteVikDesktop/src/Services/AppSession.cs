@@ -1,5 +1,5 @@
-using EvteVik.Core.Models;
-using EvteVik.Core.Security;
+using IxveLia.CCTV.Core.Models;
+using IxveLia.CCTV.Core.Security;
 
 namespace EvteVik.Desktop.Services;
 
@@ -11,7 +11,7 @@ public sealed class AppSession
     /// With no signed-in user the role falls back to Viewer, so the permission checks below still
     /// get a role.
     /// </summary>
-    public UserRole Role => User?.Role ?? UserRole.Viewer;
+    public UserRole Role => User?.Role ?? UserRole.Operator;
     public string Login => User?.Login ?? "";
     public bool CanArchive => Permissions.CanArchive(Role);
     public bool CanExport => Permissions.CanExport(Role);

@@ -134,9 +134,9 @@ public sealed class FocusAudio : IDisposable
 
 internal sealed class PcmSpeaker : IAudioOutput
 {
-    private readonly BufferedWaveProvider _buffer = new(new WaveFormat(8000, 16, 1))
-    { BufferDuration = TimeSpan.FromMilliseconds(500), DiscardOnBufferOverflow = true };
-    private readonly WaveOutEvent _device = new() { DesiredLatency = 120, NumberOfBuffers = 3 };
+    private readonly BufferedWaveProvider _buffer = new(new WaveFormat(8000, 16, 1), TimeSpan.FromMilliseconds(500))
+    { DiscardOnBufferOverflow = true };
+    private readonly WaveOut _device = new() { BufferMilliseconds = 120, NumberOfBuffers = 3 };
     public PcmSpeaker()
     {
         try

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using EvteVik.Core.Security;
+using IxveLia.CCTV.Core.Security;
 using IxveLia.HikProtocol;
 
 namespace EvteVik.Desktop.Services;

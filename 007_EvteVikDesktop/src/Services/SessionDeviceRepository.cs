@@ -1,7 +1,7 @@
-using EvteVik.Core.Abstractions;
-using EvteVik.Core.Models;
-using EvteVik.Core.Security;
-using EvteVik.Storage;
+using IxveLia.CCTV.Core.Abstractions;
+using IxveLia.CCTV.Core.Models;
+using IxveLia.CCTV.Core.Security;
+using IxveLia.CCTV.Storage;
 
 namespace EvteVik.Desktop.Services;
 

@@ -6,11 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Extensions.DependencyInjection;
-using EvteVik.Core.Abstractions;
-using EvteVik.Core.Models;
+using IxveLia.CCTV.Core.Abstractions;
+using IxveLia.CCTV.Core.Models;
 using EvteVik.Desktop.Services;
 using EvteVik.Desktop.ViewModels.Protocol;
-using EvteVik.Storage;
+using IxveLia.CCTV.Storage;
 
 namespace EvteVik.Desktop.Views;
 
@@ -184,7 +184,7 @@ public sealed class DeviceSettingsView : UserControl
 				// resolves to a non-empty secret; new devices always need one.
 				if (password.Password.Length == 0 && (string.IsNullOrEmpty(item.CredentialKey) || string.IsNullOrEmpty(Service<ICredentialStore>().Load(item.CredentialKey)))) throw new ArgumentException("Podaj hasło NVR.");
 				item.DisplayName = name.Text.Trim(); item.Host = host.Text.Trim(); item.SdkPort = sdkPort; item.Username = login.Text.Trim();
-				item.LocationName = location.Text.Trim(); item.AdministratorEmail = email.Text.Trim(); item.TransportKind = NvrTransportKind.StorageProtocol;
+				item.LocationName = location.Text.Trim(); item.AdministratorEmail = email.Text.Trim(); item.TransportKind = NvrTransportKind.Tcp8000;
 				item.AllUsersAccess = all.IsChecked ?? false; item.AllowedUserIds = [.. choices.Where(c => c.Box.IsChecked == true).Select(c => c.User.Id)];
 				if (password.Password.Length > 0)
 				{
@@ -234,8 +234,8 @@ public sealed class DeviceSettingsView : UserControl
 			try { await Service<IDeviceRepository>().DeleteAsync(device.Id); }
 			catch { if (oldSecret != null) credentialStore.Save(device.CredentialKey!, oldSecret); throw; }
 			await Vm.LoadDevicesAsync();
-			// Passes releaseIdle: false here, unlike after a save, which uses the default.
-			await Vm.Board.ReloadDevicesAsync(releaseIdle: false);
+			// Passes connect: false here, unlike after a save, which uses the default.
+			await Vm.Board.ReloadDevicesAsync(connect: false);
 			await RefreshAsync();
 			_message.Text = "Usunięto rejestrator i zapisane hasło.";
 		}

@@ -10,11 +10,11 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using EvteVik.Core.Abstractions;
-using EvteVik.Core.Models;
-using EvteVik.Core.Security;
+using IxveLia.CCTV.Core.Abstractions;
+using IxveLia.CCTV.Core.Models;
+using IxveLia.CCTV.Core.Security;
 using EvteVik.Desktop.Services;
-using EvteVik.Storage;
+using IxveLia.CCTV.Storage;
 using Application = System.Windows.Application;
 using IoPath = System.IO.Path;
 namespace EvteVik.Desktop.Views;
@@ -79,7 +79,7 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
         old.Visibility=user?.Id==session.User.Id?Visibility.Visible:Visibility.Collapsed;
         PasswordBox? password=null,confirm=null;
         if(user==null){password=FormUi.Secret(stack,"Hasło *");confirm=FormUi.Secret(stack,"Powtórz hasło *");}
-        var admin=FormUi.Check(stack,"Administrator aplikacji",user?.Role==UserRole.Admin);
+        var admin=FormUi.Check(stack,"Administrator aplikacji",user?.Role==UserRole.Administrator);
         admin.IsEnabled=session.CanManageUsers&&user?.IsProtectedAdmin!=true&&user?.Id!=session.User.Id;
         var automatic=FormUi.Check(stack,"Automatyczne logowanie na tym komputerze",user?.AutoLoginEnabled==true);
         automatic.IsEnabled=user?.AutoLoginEnabled==true;
@@ -91,7 +91,7 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
         foreach(var d in devices){
             var c=FormUi.Check(stack,d.DisplayName,user!=null&&DeviceAccess.Allows(user,d));
             // Admin accounts don't use per-device lists, so their boxes are read-only.
-            c.IsEnabled=session.CanManageUsers&&user?.Role!=UserRole.Admin;
+            c.IsEnabled=session.CanManageUsers&&user?.Role!=UserRole.Administrator;
             choices.Add((d,c));}
         FormUi.Button(_footer,"Anuluj",async(_,_)=>await RefreshAsync(user?.Id));
         FormUi.Button(_footer,"Zapisz",async(_,_)=>{
@@ -103,12 +103,12 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
                 // from saved data, not the session. First throws if that account is disabled or
                 // gone.
                 var current=all.First(u=>u.Id==session.User.Id&&u.IsEnabled);
-                if(user==null&&current.Role!=UserRole.Admin)throw new UnauthorizedAccessException();
+                if(user==null&&current.Role!=UserRole.Administrator)throw new UnauthorizedAccessException();
                 // The list is read again right before the checks and edits, so the uniqueness test
                 // and the access lists use the latest stored accounts.
                 all=await Service<IUserRepository>().GetAllAsync();
                 var editable=user==null?null:all.First(u=>u.Id==user.Id);
-                if(editable!=null&&editable.Id!=current.Id&&current.Role!=UserRole.Admin)throw new UnauthorizedAccessException();
+                if(editable!=null&&editable.Id!=current.Id&&current.Role!=UserRole.Administrator)throw new UnauthorizedAccessException();
                 // A JSON round trip gives a detached copy, so a failed save leaves the repository
                 // object untouched and Cancel shows the stored values.
                 var item=JsonSerializer.Deserialize<AppUser>(JsonSerializer.Serialize(editable ?? new AppUser()))!;
@@ -125,8 +125,8 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
                 item.Login=login.Text.Trim();item.DisplayName=name.Text.Trim();item.Email=email.Text.Trim();
                 // Only an admin changes roles, and never on the protected admin or on their own
                 // account, so an admin cannot demote themselves.
-                if(current.Role==UserRole.Admin&&!item.IsProtectedAdmin&&item.Id!=current.Id)
-                    item.Role=admin.IsChecked==true?UserRole.Admin:UserRole.User;
+                if(current.Role==UserRole.Administrator&&!item.IsProtectedAdmin&&item.Id!=current.Id)
+                    item.Role=admin.IsChecked==true?UserRole.Administrator:UserRole.Operator;
                 if(user==null){
                     AccountSecurity.ValidatePassword(password?.Password??"",confirm?.Password??"");
                     Service<IPasswordHasher>().CreateHash(password?.Password??"",out var hash,out var salt);
@@ -140,7 +140,7 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
                 await Service<IUserRepository>().SaveAsync(item);
                 // Only non-admin accounts get per-device lists. Saving an admin leaves every
                 // device untouched.
-                if(current.Role==UserRole.Admin&&item.Role!=UserRole.Admin)
+                if(current.Role==UserRole.Administrator&&item.Role!=UserRole.Administrator)
                     foreach(var choice in choices){
                         var device=JsonSerializer.Deserialize<NvrDevice>(JsonSerializer.Serialize(choice.Device))!;
                         // The old state is worked out from the saved account against the device as
@@ -151,7 +151,7 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
                             // A device open to all users becomes an explicit list of every
                             // non-admin except this one. Everyone else keeps access while this
                             // user is added or left out below.
-                            device.AllowedUserIds=all.Where(u=>u.Role!=UserRole.Admin&&u.Id!=item.Id).Select(u=>u.Id).ToList();}
+                            device.AllowedUserIds=all.Where(u=>u.Role!=UserRole.Administrator&&u.Id!=item.Id).Select(u=>u.Id).ToList();}
                         if(wants){if(!device.AllowedUserIds.Contains(item.Id))device.AllowedUserIds.Add(item.Id);}
                         else device.AllowedUserIds.Remove(item.Id);
                         await Service<IDeviceRepository>().SaveAsync(device);}

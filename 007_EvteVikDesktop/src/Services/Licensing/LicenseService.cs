@@ -5,7 +5,7 @@ using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using EvteVik.Core.Abstractions;
+using IxveLia.CCTV.Core.Abstractions;
 
 namespace EvteVik.Desktop.Services.Licensing;
 

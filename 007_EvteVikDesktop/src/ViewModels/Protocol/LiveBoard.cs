@@ -5,8 +5,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows.Input;
 
-using EvteVik.Core.Abstractions;
-using EvteVik.Core.Models;
+using IxveLia.CCTV.Core.Abstractions;
+using IxveLia.CCTV.Core.Models;
 using EvteVik.Desktop.Services;
 using IxveLia.HikProtocol;
 
@@ -293,7 +293,7 @@ public sealed class LiveBoard : Observable
         camera.Stop = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         camera.Run = Receive(camera, camera.Stop.Token);
     }
-    private async Task Receive(LiveCamera camera, CancellationToken ct, HikStreamKind kind = HikStreamKind.Auxiliary)
+    private async Task Receive(LiveCamera camera, CancellationToken ct, HikStreamKind kind = HikStreamKind.Sub)
     {
         camera.Frames = 0; camera.Playing = false;
         camera.OpenMilliseconds = null; camera.FirstFrameMilliseconds = null;
@@ -312,8 +312,8 @@ public sealed class LiveBoard : Observable
             // The gate slot is released on whichever comes first, the open event or the first
             // JPEG. Disposing twice is avoided by nulling the slot.
             camera.OnOpened = () => { startup?.Dispose(); startup = null; camera.OpenMilliseconds = elapsed.Elapsed.TotalMilliseconds; camera.State = "Połączono — oczekiwanie na obraz"; };
-            await foreach (var jpeg in camera.StreamPolicy.ReadAsync(k => camera.Recorder.Client!.ReadJpegsAsync(camera.Channel.NvrChannel, k, ct), kind: kind,
-                observer: (effective, automatic) => { actualKind = effective; quality = automatic ? "Główny — brak pomocniczego" : effective == HikStreamKind.Auxiliary ? "Pomocniczy" : "HD · główny"; camera.State = "Łączenie · " + quality; }, cancellationToken: ct))
+            await foreach (var jpeg in camera.StreamPolicy.ReadAsync(k => camera.Recorder.Client!.ReadJpegsAsync(camera.Channel.NvrChannel, k, ct), requested: kind,
+                selected: (effective, automatic) => { actualKind = effective; quality = automatic ? "Główny — brak pomocniczego" : effective == HikStreamKind.Sub ? "Pomocniczy" : "HD · główny"; camera.State = "Łączenie · " + quality; }, ct: ct))
             {
                 // Disposing here covers streams that deliver a frame without an open event. Later
                 // frames find startup already null.
@@ -423,7 +423,7 @@ public sealed class LiveBoard : Observable
             // stream rather than reuse it in the grid.
             if (_focusOpen && camera == FocusedCamera) _focusHd = hd;
             camera.Stop = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-            camera.Run = Receive(camera, camera.Stop.Token, hd ? HikStreamKind.HighDefinition : HikStreamKind.Auxiliary);
+            camera.Run = Receive(camera, camera.Stop.Token, hd ? HikStreamKind.Main : HikStreamKind.Sub);
         }
         finally { camera.Transition = false; }
     }

@@ -3,11 +3,9 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using EvteVik.Desktop.Models;
 using EvteVik.Desktop.Services;
-using EvteVik.Export;
-using EvteVik.Recording;
-using EvteVik.Storage;
+using IxveLia.CCTV.Recording;
+using IxveLia.CCTV.Storage;
 using IxveLia.HikProtocol;
 
 namespace EvteVik.Desktop.ViewModels.Protocol;
@@ -23,7 +21,7 @@ public sealed class LiveRecorder : Observable
     internal bool Attempted, Connecting;
     internal readonly SemaphoreSlim Lifecycle = new(1, 1);
     internal long LastRecoveryStamp;
-    public EvteVik.Core.Models.NvrDevice Device { get; }
+    public IxveLia.CCTV.Core.Models.NvrDevice Device { get; }
     public string Name => Device.ToString();
     public ObservableCollection<LiveCamera> Cameras { get; }
     public Task VisibilitySettled { get; internal set; } = Task.CompletedTask;
@@ -37,7 +35,7 @@ public sealed class LiveRecorder : Observable
     /// </summary>
     public string State { get => _state; set { Set(ref _state, value); _board.NotifyConnections(); } }
     public LiveRecorder(
-        EvteVik.Core.Models.NvrDevice device,
+        IxveLia.CCTV.Core.Models.NvrDevice device,
         LiveBoard board)
     {
         _board = board;

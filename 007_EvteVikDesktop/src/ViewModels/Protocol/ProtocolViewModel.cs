@@ -5,8 +5,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using EvteVik.Core.Abstractions;
-using EvteVik.Core.Models;
+using IxveLia.CCTV.Core.Abstractions;
+using IxveLia.CCTV.Core.Models;
 using IxveLia.HikProtocol;
 using IxveLia.HikProtocol.Media;
 namespace EvteVik.Desktop.ViewModels.Protocol;
@@ -430,7 +430,7 @@ public sealed class ProtocolViewModel : Observable {
             DisplayName = !string.IsNullOrWhiteSpace(name) ? name.Trim() : selected?.DisplayName ?? Host,
             Host = Host.Trim(), SdkPort = Port, Username = Username,
             CredentialKey = sameEndpoint ? selected!.CredentialKey : "",
-            TransportKind = NvrTransportKind.SdkOnly,
+            TransportKind = NvrTransportKind.Tcp8000,
             LocationName = selected?.LocationName ?? "",
             AdministratorEmail = selected?.AdministratorEmail ?? "",
             AllowedUserIds = selected is null ? [] : [.. selected.AllowedUserIds],
