@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using IxveLia.CCTV.Core.Models;
 using IxveLia.HikProtocol;

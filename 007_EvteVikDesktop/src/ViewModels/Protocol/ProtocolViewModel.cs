@@ -465,6 +465,14 @@ public sealed class ProtocolViewModel : Observable {
         Status = "Rejestrator zapisany. " + (remember ? "Hasło chroni magazyn Windows." : "Zapisane wcześniej hasło pozostaje bez zmian.");
         Changed(nameof(CanSaveDevice));
     }
+    public ProtocolViewModel(IDeviceRepository devices, ICredentialStore credentials, LiveBoard board)
+    {
+        _devices = devices; _credentials = credentials; Board = board; Layout = 4;
+        LiveCommand = new AsyncCommand(GuardedStartLive, Error); StopCommand = new AsyncCommand(StopAsync, Error); DisconnectCommand = new AsyncCommand(CloseAsync, Error);
+        SnapshotCommand = new AsyncCommand(Snapshot, Error); PlaybackCommand = new AsyncCommand(GuardedTogglePlayback, Error); DownloadCommand = new AsyncCommand(GuardedDownload, Error);
+        SearchCommand = new AsyncCommand(GuardedSearch, Error); SeekCommand = new AsyncCommand(GuardedSeek, Error);
+        InitPlayerCommands();
+    }
     private Task GuardedSearch() => Guard(Search);
     private Task GuardedSeek() => Guard(Seek);
     private Task GuardedStartLive() => Guard(StartLive);
