@@ -45,7 +45,7 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public void SchemaMigrator_UpgradesOlderDatabaseWithBackupAndProtectsOneAdministrator()
+    public async Task SchemaMigrator_UpgradesOlderDatabaseWithBackupAndProtectsOneAdministrator()
     {
         var path = Path.Combine(_folder, "old", "old.db");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -64,7 +64,7 @@ public sealed class StorageTests : IDisposable
         SchemaMigrator.Ensure(factory);
         SchemaMigrator.Ensure(factory);
         Assert.Single(Directory.GetFiles(Path.Combine(Path.GetDirectoryName(path)!, "backups"), "before-accounts-*.db"));
-        var users = new SqliteUserRepository(factory).GetAllAsync().Result;
+        var users = await new SqliteUserRepository(factory).GetAllAsync();
         Assert.Equal(["Admin"], users.Where(u => u.IsProtectedAdmin).Select(u => u.Login));
         SqliteConnection.ClearAllPools();
     }
