@@ -107,7 +107,7 @@ public sealed partial class StandInRecorder
         var metadata = request.Descendants().FirstOrDefault(e => e.Name.LocalName == "metadataDescriptor")?.Value;
         var files = new List<(DateTime Start, DateTime End)>();
         if (IsOnline(FirstChannel + track / 100 - 1) && (metadata is null || metadata.Contains("motion")))
-            for (var t = from.Date.AddMinutes(Math.Floor(from.TimeOfDay.TotalMinutes / 10) * 10); t < to; t = t.AddMinutes(10))
+            foreach (var t in Blocks(from, to))
                 files.Add(metadata is null ? (t < from ? from : t, t.AddMinutes(10) > to ? to : t.AddMinutes(10)) : (t.AddMinutes(2), t.AddMinutes(2)));
         files.RemoveAll(f => metadata is not null && (f.Start < from || f.Start >= to));
         var page = files.Skip(position).Take(max).ToList();

@@ -188,8 +188,7 @@ public sealed partial class StandInRecorder : IAsyncDisposable
         await ReplyAsync(s, 1, Array.Empty<byte>());
         var files = new List<(DateTime Start, DateTime End)>();
         if (IsOnline(channel))
-            for (var t = from.Date.AddMinutes(Math.Floor(from.TimeOfDay.TotalMinutes / 10) * 10); t < to && files.Count < 4000; t = t.AddMinutes(10))
-                files.Add((t < from ? from : t, t.AddMinutes(10) > to ? to : t.AddMinutes(10)));
+            files.AddRange(Blocks(from, to).Take(4000).Select(t => (t < from ? from : t, t.AddMinutes(10) > to ? to : t.AddMinutes(10))));
         foreach (var batch in files.Chunk(16))
         {
             var payload = new byte[4 + 80 * batch.Length];
@@ -205,6 +204,12 @@ public sealed partial class StandInRecorder : IAsyncDisposable
             await WriteArchiveRecordAsync(s, 27, payload);
         }
         await WriteArchiveRecordAsync(s, 26, Array.Empty<byte>());
+    }
+
+    /// <summary>Starts of the 10-minute recording files that overlap the range.</summary>
+    static IEnumerable<DateTime> Blocks(DateTime from, DateTime to)
+    {
+        for (var t = from.Date.AddMinutes(Math.Floor(from.TimeOfDay.TotalMinutes / 10) * 10); t < to; t = t.AddMinutes(10)) yield return t;
     }
 
     static async Task WriteArchiveRecordAsync(Stream s, uint type, byte[] payload)
