@@ -8,7 +8,7 @@ public sealed class AppSession
     public AppUser? User { get; private set; }
     public bool IsAuthenticated => User is not null;
     /// <summary>
-    /// With no signed-in user the role falls back to Viewer, so the permission checks below still
+    /// With no signed-in user the role falls back to Operator, so the permission checks below still
     /// get a role.
     /// </summary>
     public UserRole Role => User?.Role ?? UserRole.Operator;
