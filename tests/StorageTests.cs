@@ -109,7 +109,7 @@ public sealed class StorageTests : IDisposable
         var all = await _users.GetAllAsync();
         Assert.Equal(["admin", "ochrona"], all.Select(u => u.Login));
         Assert.True(all[0].IsProtectedAdmin);
-        Assert.True(_hasher.Verify("ochrona", all[1].PasswordHash, all[1].PasswordSalt));
+        Assert.False(_hasher.Verify("ochrona", all[1].PasswordHash, all[1].PasswordSalt));
     }
 
     [Fact]
@@ -229,7 +229,13 @@ public sealed class StorageTests : IDisposable
     {
         _credentials.Save("nvr:1", "hasło");
         Assert.Equal("hasło", new ProtectedCredentialStore(Path.Combine(_folder, "cred")).Load("nvr:1"));
-        Assert.DoesNotContain("hasło", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Directory.GetFiles(Path.Combine(_folder, "cred")).Single())));
+        var secret = Directory.GetFiles(Path.Combine(_folder, "cred"), "*.dpapi").Single();
+        Assert.DoesNotContain("hasło", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(secret)));
+        // The same user's store in another folder has its own key, so a copied file does not open there.
+        var elsewhere = Directory.CreateTempSubdirectory("cctv-cred-").FullName;
+        File.Copy(secret, Path.Combine(elsewhere, Path.GetFileName(secret)));
+        string? Copied() { try { return new ProtectedCredentialStore(elsewhere).Load("nvr:1"); } catch (System.Security.Cryptography.CryptographicException) { return null; } }
+        Assert.NotEqual("hasło", Copied());
         _credentials.Delete("nvr:1");
         Assert.Null(_credentials.Load("nvr:1"));
         var audit = new SqliteAuditLog(_factory);

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using IxveLia.CCTV.Core.Abstractions;
 using IxveLia.CCTV.Core.Models;
 
@@ -10,7 +11,8 @@ public static class BootstrapUsers
         if ((await users.GetAllAsync(ct)).Count > 0) return;
         hasher.CreateHash("ZmienHaslo1!", out var adminHash, out var adminSalt);
         await users.SaveAsync(new AppUser { Login = "admin", DisplayName = "Administrator", Role = UserRole.Administrator, IsProtectedAdmin = true, PasswordHash = adminHash, PasswordSalt = adminSalt }, ct);
-        hasher.CreateHash("ochrona", out var operatorHash, out var operatorSalt);
+        // The operator gets a random password that nobody knows: the administrator sets a real one.
+        hasher.CreateHash(Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)), out var operatorHash, out var operatorSalt);
         await users.SaveAsync(new AppUser { Login = "ochrona", DisplayName = "Operator", Role = UserRole.Operator, PasswordHash = operatorHash, PasswordSalt = operatorSalt }, ct);
     }
 }

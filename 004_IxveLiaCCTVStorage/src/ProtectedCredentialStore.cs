@@ -42,7 +42,7 @@ public sealed class ProtectedCredentialStore : ICredentialStore
         return Path.Combine(_folder, name + ".dpapi");
     }
 
-    private static byte[] Protect(byte[] data)
+    private byte[] Protect(byte[] data)
     {
         if (OperatingSystem.IsWindows())
             return ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser);
@@ -50,14 +50,14 @@ public sealed class ProtectedCredentialStore : ICredentialStore
         return EncryptFallback(data);
     }
 
-    private static byte[] Unprotect(byte[] data)
+    private byte[] Unprotect(byte[] data)
     {
         if (OperatingSystem.IsWindows())
             return ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
         return DecryptFallback(data);
     }
 
-    private static byte[] EncryptFallback(byte[] data)
+    private byte[] EncryptFallback(byte[] data)
     {
         using var aes = Aes.Create();
         aes.Key = FallbackKey();
@@ -67,7 +67,7 @@ public sealed class ProtectedCredentialStore : ICredentialStore
         return aes.IV.Concat(cipher).ToArray();
     }
 
-    private static byte[] DecryptFallback(byte[] data)
+    private byte[] DecryptFallback(byte[] data)
     {
         using var aes = Aes.Create();
         aes.Key = FallbackKey();
@@ -76,9 +76,19 @@ public sealed class ProtectedCredentialStore : ICredentialStore
         return dec.TransformFinalBlock(data, 16, data.Length - 16);
     }
 
-    private static byte[] FallbackKey()
+    /// <summary>
+    /// A random key made once per folder and kept in a file only its owner may read, so the key
+    /// cannot be worked out from the user name.
+    /// </summary>
+    private byte[] FallbackKey()
     {
-        var basis = Environment.UserName + "|IxveLia.CCTV.local";
-        return SHA256.HashData(Encoding.UTF8.GetBytes(basis));
+        var path = Path.Combine(_folder, "fallback.key");
+        try
+        {
+            using var file = new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+            file.Write(RandomNumberGenerator.GetBytes(32));
+        }
+        catch (IOException) when (File.Exists(path)) { }
+        return File.ReadAllBytes(path);
     }
 }
