@@ -58,6 +58,8 @@ public class CoreTests
         var day = new DateTime(2024, 5, 1);
         Assert.Equal(new DateTimeOffset(2024, 5, 1, 0, 0, 0, TimeSpan.FromHours(2)), HikvisionTime.StartOfLocalDay(day, tz));
         Assert.Equal(HikvisionTime.StartOfLocalDay(day, tz).AddDays(1).AddTicks(-1), HikvisionTime.EndOfLocalDay(day, tz));
+        var warsaw = TimeZoneInfo.FindSystemTimeZoneById("Europe/Warsaw");   // 31 March 2024 has 23 hours there
+        Assert.Equal(new DateTimeOffset(2024, 4, 1, 0, 0, 0, TimeSpan.FromHours(2)).AddTicks(-1), HikvisionTime.EndOfLocalDay(new DateTime(2024, 3, 31), warsaw));
     }
 
     [Fact]

@@ -61,9 +61,8 @@ public static class HikvisionTime
 
     public static DateTimeOffset EndOfLocalDay(DateTime localDate, TimeZoneInfo tz)
     {
-        var start = StartOfLocalDay(localDate, tz);
-        // One tick before the next midnight, so the end is inclusive; adding exactly 24 hours is
-        // off by one hour on a clock-change day.
-        return start.AddDays(1).AddTicks(-1);
+        // One tick before the next midnight, taken with that midnight's own offset, so the end is
+        // inclusive and a clock-change day is 23 or 25 hours long.
+        return StartOfLocalDay(localDate.Date.AddDays(1), tz).AddTicks(-1);
     }
 }
