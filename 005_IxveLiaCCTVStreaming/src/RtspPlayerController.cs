@@ -75,6 +75,7 @@ public sealed class RtspPlayerController : IDisposable
             media.AddOption(opt);
         }
 
+        _archive = false;
         Player.Play(media);
     }
 
@@ -95,8 +96,8 @@ public sealed class RtspPlayerController : IDisposable
         // VOD nadaje się do dłuższego buforowania niż RTSP.
         media.AddOption(":network-caching=800");
 
-        // Unlike Play, Status is set only after playback starts and OnPlaying will later overwrite
-        // it with the live label.
+        // Unlike Play, Status is set only after playback starts; OnPlaying keeps the archive label.
+        _archive = true;
         Player.Play(media);
         Status = "Odtwarzanie archiwum";
         StateChanged?.Invoke(this, EventArgs.Empty);
@@ -157,9 +158,11 @@ public sealed class RtspPlayerController : IDisposable
 
     public string Status { get; set; } = "Brak sygnału";
 
+    private bool _archive;
+
     private void OnPlaying(object? sender, EventArgs e)
     {
-        Status = "Na żywo";
+        Status = _archive ? "Odtwarzanie archiwum" : "Na żywo";
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
