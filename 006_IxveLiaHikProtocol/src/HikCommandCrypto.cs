@@ -85,23 +85,23 @@ internal sealed class HikCommandContext : IDisposable
     internal readonly byte[] Key, Mac, DeviceMetadata;
     internal readonly uint ClockBase, SignatureBase;
     private readonly Func<uint> _ticks;
-    private readonly uint _delta;
+    private readonly uint _start;
     internal HikCommandContext(byte[] key, byte[] mac, uint clock, uint signatureBase, byte[] metadata, Func<uint>? ticks = null)
     {
         // The MAC is copied, but key and metadata arrays are held by reference and wiped on
         // disposal.
         Key = key; Mac = mac.ToArray(); ClockBase = clock; SignatureBase = signatureBase; DeviceMetadata = metadata;
         _ticks = ticks ?? (() => unchecked((uint)Environment.TickCount));
-        // Stores the offset between the device clock and local ticks; unchecked arithmetic lets
-        // the tick counter wrap.
-        _delta = unchecked(clock - Quantize(_ticks()));
+        // Stores the local tick at which the device clock was read; the elapsed ticks are taken
+        // with unchecked arithmetic before quantizing, so the tick counter may wrap.
+        _start = _ticks();
     }
     /// <summary>
     /// Local ticks are divided by 1000 unless metadata byte 92 bit 0 selects millisecond clocks.
     /// </summary>
     private uint Quantize(uint tick) => UsesMilliseconds ? tick : tick / 1000;
     internal bool UsesMilliseconds => DeviceMetadata.Length > 92 && (DeviceMetadata[92] & 1) != 0;
-    internal uint Clock => unchecked(Quantize(_ticks()) + _delta);
+    internal uint Clock => unchecked(ClockBase + Quantize(unchecked(_ticks() - _start)));
     public void Dispose() { CryptographicOperations.ZeroMemory(Key); CryptographicOperations.ZeroMemory(DeviceMetadata); }
 }
 internal static class HikCommandHeader

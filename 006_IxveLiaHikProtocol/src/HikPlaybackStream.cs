@@ -45,7 +45,11 @@ public sealed class HikPlaybackStream : IAsyncDisposable{
             await _session.SendPlaybackControlAsync(_client,0x30104,new byte[4],ct).ConfigureAwait(false);
             // The old reader is dropped before reopening, so a failed reopen leaves no live media.
             await _media.DisposeAsync().ConfigureAwait(false);
-            var (replacement,ack)=await _session.OpenPlaybackConnectionAsync(HikPlaybackCodec.Start(_channel,position,_to),ct).ConfigureAwait(false);
+            (TcpClient Client,HikResponseFrame Response) reopened;
+            // A reopen that fails or times out leaves no media either, so the stream is marked disposed and released here too.
+            try{reopened=await _session.OpenPlaybackConnectionAsync(HikPlaybackCodec.Start(_channel,position,_to),ct).ConfigureAwait(false);}
+            catch{Interlocked.Exchange(ref _disposed,1);Interlocked.Exchange(ref Release,null)?.Invoke();throw;}
+            var (replacement,ack)=reopened;
             try{
                 // The new connection is adopted only after the acknowledgement is at least 28
                 // bytes long and the start command has been sent.
