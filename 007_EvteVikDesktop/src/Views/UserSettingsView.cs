@@ -89,7 +89,8 @@ public sealed class UserSettingsView : System.Windows.Controls.UserControl
         var devices=await Service<IDeviceRepository>().GetAllAsync();
         var choices=new List<(NvrDevice Device,CheckBox Box)>();
         foreach(var d in devices){
-            var c=FormUi.Check(stack,d.DisplayName,user!=null&&DeviceAccess.Allows(user,d));
+            // A new account starts as an operator, so a device open to all users starts ticked.
+            var c=FormUi.Check(stack,d.DisplayName,DeviceAccess.Allows(user??new AppUser(),d));
             // Admin accounts don't use per-device lists, so their boxes are read-only.
             c.IsEnabled=session.CanManageUsers&&user?.Role!=UserRole.Administrator;
             choices.Add((d,c));}

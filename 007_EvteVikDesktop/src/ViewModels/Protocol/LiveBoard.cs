@@ -217,9 +217,11 @@ public sealed class LiveBoard : Observable
                 await client.ConnectAsync(password, _lifetime.Token);
                 channels = await client.GetChannelsAsync(_lifetime.Token);
                 // Visibility or closing may have changed while the handshake was in flight. The
-                // new client is disposed instead of committed.
+                // new client is disposed instead of committed, and the attempt is cleared so showing
+                // the recorder again connects it.
                 if (!recorder.Visible || _closing)
                 {
+                    recorder.Attempted = false;
                     await client.DisposeAsync();
                     return;
                 }

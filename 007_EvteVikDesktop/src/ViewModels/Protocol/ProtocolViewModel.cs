@@ -321,8 +321,8 @@ public sealed class ProtocolViewModel : Observable {
         var dialog = new SaveFileDialog { Filter = "Obraz JPG|*.jpg", FileName = "kamera.jpg" };
         if (dialog.ShowDialog() == true)
         {
-            // CreateNew makes an existing file raise an error, which is reported through Error.
-            using var file = new FileStream(dialog.FileName, FileMode.CreateNew);
+            // The dialog has already asked before an existing file is overwritten.
+            using var file = new FileStream(dialog.FileName, FileMode.Create);
             var encoder = new JpegBitmapEncoder { QualityLevel = 90 };
             encoder.Frames.Add(BitmapFrame.Create(image));
             encoder.Save(file);
