@@ -48,6 +48,8 @@ public class IsapiTests(StandInFixture nvr)
         Assert.Equal([true, true, true, false], cameras.Select(c => c.Online));
         Assert.All(cameras, c => Assert.True(c.HasSubStream && c.SubStreamId == c.ChannelNumber * 100 + 2));
         Assert.Same(cameras, client.Device.Cameras);
+        await using var gone = new HikvisionNvrClient(Device(StorageTests.FreePort()), "x");
+        await Assert.ThrowsAsync<HttpRequestException>(() => gone.ListCamerasAsync());
     }
 
     [Fact]
@@ -100,6 +102,28 @@ public class IsapiTests(StandInFixture nvr)
         var text = System.Text.Encoding.Latin1.GetString(output.ToArray());
         Assert.StartsWith("--ffmpeg\r\nContent-Type: image/jpeg\r\n\r\n\xFF\xD8", text);
         Assert.True(client.Device.Capabilities.Pictures);
+    }
+
+    [Fact]
+    public async Task LiveOverHttp_APreviewThatBreaksEndsWithoutFallingBack()
+    {
+        // Every answer is a 200 whose body stops halfway.
+        var server = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); server.Start();
+        var requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var peer = await server.AcceptTcpClientAsync(); requests++;
+                var stream = peer.GetStream(); await stream.ReadAsync(new byte[4096]);
+                await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2000\r\n\r\n"u8.ToArray()); await stream.WriteAsync(new byte[1000]);
+            }
+        });
+        await using var client = new HikvisionNvrClient(Device(((IPEndPoint)server.LocalEndpoint).Port), "x");
+        var output = new MemoryStream();
+        await Assert.ThrowsAnyAsync<IOException>(() => client.StreamLiveHttpAsync(Camera(1), StreamProfile.Main, output));
+        server.Stop();
+        Assert.Equal((1, 1000L), (requests, output.Length));
     }
 
     [Fact]

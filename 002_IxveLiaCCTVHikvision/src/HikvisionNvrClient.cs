@@ -146,6 +146,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
     public async Task<IReadOnlyList<CameraChannel>> DiscoverCamerasAsync(CancellationToken ct = default)
     {
         var cameras = new Dictionary<int, CameraChannel>();
+        var disabled = new HashSet<int>();
 
         try
         {
@@ -175,10 +176,10 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 if (stream == 1) cam.MainStreamId = id;
                 if (stream == 2) { cam.SubStreamId = id; cam.HasSubStream = true; }
                 if (string.Equals(IsapiXml.ValueLocal(el, "enabled"), "false", StringComparison.OrdinalIgnoreCase) && stream == 1)
-                    cam.Online = false;
+                { cam.Online = false; disabled.Add(channelNumber); }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (Skippable(ex))
         {
             _log?.LogWarning(ex, "Streaming/channels niedostępne");
         }
@@ -203,7 +204,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 cam.SourceIp = ip?.Value;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (Skippable(ex))
         {
             _log?.LogInformation(ex, "InputProxy/channels niedostępne (typowe dla kamery, nie NVR).");
         }
@@ -221,10 +222,10 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 cam.Online = string.Equals(online, "true", StringComparison.OrdinalIgnoreCase);
             }
         }
-        catch
+        catch (Exception ex) when (Skippable(ex))
         {
-            // No status endpoint (typical for cameras) — assume online.
-            foreach (var c in cameras.Values) c.Online = true;
+            // No status endpoint (typical for cameras) — assume online, but for disabled channels.
+            foreach (var c in cameras.Values) c.Online = !disabled.Contains(c.ChannelNumber);
         }
 
         Device.Cameras = cameras.Values.OrderBy(c => c.ChannelNumber).ToList();
@@ -329,6 +330,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
             $"ISAPI/Streaming/channels/{streamId}/httppreview",
         };
 
+        var written = new Written();
         foreach (var path in previewPaths)
         {
             ct.ThrowIfCancellationRequested();
@@ -346,7 +348,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 }
                 Device.Capabilities.Pictures = true;
                 await using var body = await resp.Content.ReadAsStreamAsync(ct);
-                await CopyAsync(body, destination, null, ct);
+                await CopyAsync(body, destination, written, ct);
                 return;
             }
             catch (OperationCanceledException)
@@ -358,6 +360,8 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
             {
                 _log?.LogInformation(ex, "httpPreview {Path} niedostępne", path);
                 resp?.Dispose();
+                // Once preview bytes reached the destination, another format must not follow them.
+                if (written.Any) throw;
             }
         }
 
@@ -386,6 +390,14 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
             await Task.Delay(TimeSpan.FromMilliseconds(250), ct); // ~4 fps
         }
     }
+
+    /// <summary>
+    /// A failure that one optional endpoint may end in: anything but cancellation and a recorder
+    /// that does not answer at all.
+    /// </summary>
+    private static bool Skippable(Exception ex) => ex is not (OperationCanceledException or HttpRequestException { StatusCode: null });
+
+    private sealed class Written : IProgress<long> { public bool Any; public void Report(long value) => Any = true; }
 
     private static async Task CopyAsync(Stream src, Stream dest, IProgress<long>? progress, CancellationToken ct)
     {
@@ -483,7 +495,7 @@ public sealed class HikvisionNvrClient : INvrClient, INvrLogin, ICameraCatalog, 
                 }
                 if (events.Count > 0) break;
             }
-            catch { /* descriptor not supported on this device */ }
+            catch (Exception ex) when (Skippable(ex)) { /* descriptor not supported on this device */ }
         }
         return events;
     }

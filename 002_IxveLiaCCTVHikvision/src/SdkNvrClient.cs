@@ -162,8 +162,8 @@ public sealed class SdkNvrClient:INvrClient, INvrLogin, ICameraCatalog, ILiveVie
             return;
         var rest = playbackUri["sdk://".Length..];
         var parts = rest.Split('?', 2);
-        // If the channel is not numeric, TryParse writes 0 over the default of 1.
-        int.TryParse(parts[0].Split('/')[0], out channel);
+        // A channel that is not numeric keeps the default of 1.
+        if (int.TryParse(parts[0].Split('/')[0], out var number)) channel = number;
         if (parts.Length < 2) return;
         foreach (var kv in parts[1].Split('&'))
         {

@@ -21,7 +21,7 @@ public sealed class SdkEngine
     public static SdkEngine Instance { get; } = new();
 
     private readonly object _initGate = new();
-    private readonly ConcurrentDictionary<string, int> _logins = new();
+    private readonly ConcurrentDictionary<string, (int UserId, NetDvrDeviceInfoV30 Info)> _logins = new();
     private bool _inited;
     public string? LoadError { get; private set; }
 
@@ -48,35 +48,39 @@ public sealed class SdkEngine
         // Cache key is host, SDK port and user, so two devices with the same three values share
         // one login; the password is not part of the key.
         var key = $"{device.Host}:{device.SdkPort}:{device.Username}";
-        if (_logins.TryGetValue(key, out var existing) && existing >= 0)
-            return existing;
-
-        var info = new NetDvrDeviceInfoV30
+        // The cached login keeps the device info it returned, so every device object that shares it
+        // is filled below.
+        if (!_logins.TryGetValue(key, out var login))
         {
-            sSerialNumber = new byte[48],
-        };
-        int userId = HcNetNative.NET_DVR_Login_V30(
-            device.Host, (ushort)device.SdkPort, device.Username, password, ref info);
-        if (userId < 0)
-            throw new InvalidOperationException("Logowanie SDK 8000: " + HcNetNative.LastError());
+            var info = new NetDvrDeviceInfoV30
+            {
+                sSerialNumber = new byte[48],
+            };
+            int userId = HcNetNative.NET_DVR_Login_V30(
+                device.Host, (ushort)device.SdkPort, device.Username, password, ref info);
+            if (userId < 0)
+                throw new InvalidOperationException("Logowanie SDK 8000: " + HcNetNative.LastError());
 
-        // The handle is cached only after a successful login, so a failed login is tried again on
-        // the next call.
-        _logins[key] = userId;
+            // The handle is cached only after a successful login, so a failed login is tried again on
+            // the next call. A login that lost a race for the same key is logged out again.
+            login = _logins.GetOrAdd(key, (userId, info));
+            if (login.UserId != userId) HcNetNative.NET_DVR_Logout(userId);
+        }
+        var (cachedUserId, cachedInfo) = login;
 
         // Serial bytes are cut at the first zero and written as hex, e.g. bytes 41 42 00 give
         // "4142".
         device.SerialNumber = Convert.ToHexString(
-            info.sSerialNumber.TakeWhile(b => b != 0).ToArray());
-        device.Model = $"Hikvision type {info.wDevType}";
-        device.Cameras = BuildChannels(device.Id, info);
+            cachedInfo.sSerialNumber.TakeWhile(b => b != 0).ToArray());
+        device.Model = $"Hikvision type {cachedInfo.wDevType}";
+        device.Cameras = BuildChannels(device.Id, cachedInfo);
         device.Status = ConnectionStatus.Online;
         device.Capabilities.Isapi = false;
         device.Capabilities.RtspPlayback = false;
         device.Capabilities.RecordingSearch = true;
         device.Capabilities.RecordingDownload = true;
         device.LastError = null;
-        return userId;
+        return cachedUserId;
     }
 
     private static List<CameraChannel> BuildChannels(Guid deviceId, NetDvrDeviceInfoV30 info)
@@ -239,30 +243,38 @@ public sealed class SdkEngine
 
         try
         {
-            uint outValue = 0;
-            HcNetNative.NET_DVR_PlayBackControl(handle, 1, 0, ref outValue);
-            // poll do 100 %
-            while (!ct.IsCancellationRequested)
+            try
             {
-                uint pos = 0;
-                // Code 13 reads progress as a percentage; the loop ends at 100 or when
-                // cancellation is requested.
-                HcNetNative.NET_DVR_PlayBackControl(handle, 13, 0, ref pos);
-                progress?.Report(pos);
-                if (pos >= 100) break;
-                await Task.Delay(200, ct);
+                uint outValue = 0;
+                HcNetNative.NET_DVR_PlayBackControl(handle, 1, 0, ref outValue);
+                // poll do 100 %
+                while (!ct.IsCancellationRequested)
+                {
+                    uint pos = 0;
+                    // Code 13 reads progress as a percentage; the loop ends at 100, when cancellation
+                    // is requested, or with an error when the SDK cannot read the progress.
+                    if (!HcNetNative.NET_DVR_PlayBackControl(handle, 13, 0, ref pos))
+                        throw new InvalidOperationException("GetFileByTime 8000: " + HcNetNative.LastError());
+                    progress?.Report(pos);
+                    if (pos >= 100) break;
+                    await Task.Delay(200, ct);
+                }
             }
+            finally
+            {
+                // The transfer is stopped on every path, including cancellation, before the file is
+                // read.
+                HcNetNative.NET_DVR_StopPlayBack(handle);
+            }
+
+            await using (var fs = File.OpenRead(temp))
+                await fs.CopyToAsync(dest, ct);
         }
         finally
         {
-            // The transfer is stopped on every path, including cancellation, before the file is
-            // read.
-            HcNetNative.NET_DVR_StopPlayBack(handle);
+            // The temp file is deleted on every path, including cancellation and a failed copy; if it
+            // cannot be deleted, it stays in place and no error is raised.
+            try { File.Delete(temp); } catch { /* ignore */ }
         }
-
-        await using (var fs = File.OpenRead(temp))
-            await fs.CopyToAsync(dest, ct);
-        // If the temp file cannot be deleted, it stays in place and no error is raised.
-        try { File.Delete(temp); } catch { /* ignore */ }
     }
 }
