@@ -232,7 +232,7 @@ public sealed class StorageTests : IDisposable
         var secret = Directory.GetFiles(Path.Combine(_folder, "cred"), "*.dpapi").Single();
         Assert.DoesNotContain("hasło", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(secret)));
         // The same user's store in another folder has its own key, so a copied file does not open there.
-        var elsewhere = Directory.CreateTempSubdirectory("cctv-cred-").FullName;
+        var elsewhere = Directory.CreateDirectory(Path.Combine(_folder, "elsewhere")).FullName;
         File.Copy(secret, Path.Combine(elsewhere, Path.GetFileName(secret)));
         string? Copied() { try { return new ProtectedCredentialStore(elsewhere).Load("nvr:1"); } catch (System.Security.Cryptography.CryptographicException) { return null; } }
         Assert.NotEqual("hasło", Copied());
